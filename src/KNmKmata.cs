@@ -66,7 +66,9 @@ namespace KNmKmataBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
-            // Replaces the current channel without closing it.
+            // Aborts the current channel, if any, before replacing it.
+            if (com != null)
+                ((System.ServiceModel.IClientChannel)com).Abort();
             com = new ServiceWrapper<IKNmKmataWCF>(valueA, valueB).Channel;
         }
 
@@ -564,8 +566,8 @@ namespace KNmKmataBD
         }
 
         /// <summary>
-        /// A faulted channel must be aborted, since Close on a faulted channel throws. Only the
-        /// current channel is released; channels replaced by earlier reconnects are not.
+        /// A faulted channel must be aborted, since Close on a faulted channel throws. Channels
+        /// replaced by earlier reconnects were aborted by Set_Appserver.
         /// </summary>
         public void Dispose()
         {
