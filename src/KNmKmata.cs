@@ -43,9 +43,9 @@ namespace KNmKmataBD
         /// Connection values kept so InicializaServer can rebuild the channel with the same
         /// settings.
         /// </summary>
-        private string g_valueA;
+        private string g_host;
 
-        private string g_valueB;
+        private string g_port;
 
         public KNmKmata() { }
         /// <summary>
@@ -55,21 +55,21 @@ namespace KNmKmataBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             // ProgramLogin overwrites g_data_in with the same stored payload, so replaying it here
             // leaves the saved login unchanged.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
                 throw new COMException(g_Txterror);
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             // Aborts the current channel, if any, before replacing it.
             if (com != null)
                 ((System.ServiceModel.IClientChannel)com).Abort();
-            com = new ServiceWrapper<IKNmKmataWCF>(valueA, valueB).Channel;
+            com = new ServiceWrapper<IKNmKmataWCF>(host, port).Channel;
         }
 
 
