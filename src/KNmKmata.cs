@@ -77,8 +77,7 @@ namespace KNmKmataBD
         {
             try
             {
-                object returnObject;
-                returnObject = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                object returnObject = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 // A null result goes back to COM as DBNull.Value, not as a null reference.
                 if (returnObject == null)
                     return DBNull.Value;
@@ -97,8 +96,7 @@ namespace KNmKmataBD
                 // translation; the operation may also run twice if the first call reached the
                 // server.
                 InicializaServer();
-                object returnObject;
-                returnObject = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                object returnObject = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (returnObject == null)
                     return DBNull.Value;
                 else
@@ -107,8 +105,7 @@ namespace KNmKmataBD
             catch (TimeoutException ex)
             {
                 InicializaServer();
-                object returnObject;
-                returnObject = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                object returnObject = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (returnObject == null)
                     return DBNull.Value;
                 else
@@ -319,11 +316,10 @@ namespace KNmKmataBD
             {
 
                 g_data_in = p_data_in;
+                object[] pDataOut;
                 // A non-array payload throws InvalidCastException, which reaches the general
                 // handler and becomes a COMException.
-                object[] pDataIN = (object[])p_data_in;
-                object[] pDataOut;
-                int result = com.ProgramLogin(pDataIN, out pDataOut, out p_txtError);
+                int result = com.ProgramLogin((object[])p_data_in, out pDataOut, out p_txtError);
                 p_data_out = pDataOut;
                 return result;
             }
@@ -445,9 +441,8 @@ namespace KNmKmataBD
             {
                 // The cast sits inside the try, so a non-array argument is reported as a
                 // COMException with the InvalidCastException type name.
-                object[] pArrProgramaCopy = (object[])pArrPrograma;
                 object[] pDataOUTCopy;
-                com.BuscarPathProgramaArreglo(pArrProgramaCopy, pStParams, pStTipUsua, pStCodUsua, out pDataOUTCopy);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out pDataOUTCopy);
                 pDataOUT = pDataOUTCopy;                
             }
             catch (FaultException ex)
@@ -472,9 +467,7 @@ namespace KNmKmataBD
         {
             try
             {
-                object[] pDataINCopy = (object[])pDataIN;
-                int result = com.GenerarRMT(pDataINCopy);
-                return result;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -498,8 +491,7 @@ namespace KNmKmataBD
         {
             try
             {
-                object[] pDataINCopy = (object[])pDataIN;
-                com.AsignaEmpresa(pDataINCopy);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -523,9 +515,8 @@ namespace KNmKmataBD
         {
             try
             {
-                object[] pDataINCopy = (object[])pDataIN;
                 object[] pDataOUTCopy;
-                int result = com.EjecutarSQL(pDataINCopy, out pDataOUTCopy, out pStError);
+                int result = com.EjecutarSQL((object[])pDataIN, out pDataOUTCopy, out pStError);
                 pDataOUT = pDataOUTCopy;
                 return result;
             }
@@ -536,19 +527,16 @@ namespace KNmKmataBD
             catch (CommunicationException ex)
             {
                 InicializaServer();
-                // The cast is repeated because the copy made inside the try is out of scope here.
-                object[] pDataINCopy = (object[])pDataIN;
                 object[] pDataOUTCopy;
-                int result = com.EjecutarSQL(pDataINCopy, out pDataOUTCopy, out pStError);
+                int result = com.EjecutarSQL((object[])pDataIN, out pDataOUTCopy, out pStError);
                 pDataOUT = pDataOUTCopy;
                 return result;
             }
             catch (TimeoutException ex)
             {
                 InicializaServer();
-                object[] pDataINCopy = (object[])pDataIN;
                 object[] pDataOUTCopy;
-                int result = com.EjecutarSQL(pDataINCopy, out pDataOUTCopy, out pStError);
+                int result = com.EjecutarSQL((object[])pDataIN, out pDataOUTCopy, out pStError);
                 pDataOUT = pDataOUTCopy;
                 return result;
             }
