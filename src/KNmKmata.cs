@@ -128,7 +128,7 @@ namespace KNmKmataBD
             object[] copiaParams;
             // Any non-array value, including the empty string set just above, is wrapped in a
             // one-element array, because the contract takes object[].
-            if (Params is object[] && !(Params is DBNull))
+            if (Params is object[])
                 copiaParams = (object[])Params;
             else
             {
