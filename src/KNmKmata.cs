@@ -90,7 +90,7 @@ namespace KNmKmataBD
                 // first or service faults would trigger a reconnect.
                 throw new System.Runtime.InteropServices.COMException(ex.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 // The retry runs outside the try, so a second failure escapes without COM
                 // translation; the operation may also run twice if the first call reached the
@@ -102,7 +102,7 @@ namespace KNmKmataBD
                 else
                     return returnObject;
             }
-            catch (TimeoutException ex)
+            catch (TimeoutException)
             {
                 InicializaServer();
                 object returnObject = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
@@ -147,14 +147,14 @@ namespace KNmKmataBD
             {
                 throw new System.Runtime.InteropServices.COMException(ex.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 object returnOBJ = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref copiaParams, ref OwnerData);
                 Params = "";
                 return returnOBJ;
             }
-            catch (TimeoutException ex)
+            catch (TimeoutException)
             {
                 InicializaServer();
                 object returnOBJ = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref copiaParams, ref OwnerData);
@@ -187,7 +187,7 @@ namespace KNmKmataBD
             {
                 throw new System.Runtime.InteropServices.COMException(ex.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_DataRequest(ProviderName, copiaData);
@@ -214,7 +214,7 @@ namespace KNmKmataBD
             {
                 throw new System.Runtime.InteropServices.COMException(ex.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_GetProviderNames();
@@ -239,7 +239,7 @@ namespace KNmKmataBD
             {
                 throw new System.Runtime.InteropServices.COMException(ex.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_GetParams(ProviderName, ref OwnerData);
@@ -264,7 +264,7 @@ namespace KNmKmataBD
             {
                 throw new System.Runtime.InteropServices.COMException(ex.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
@@ -524,7 +524,7 @@ namespace KNmKmataBD
             {
                 throw new System.Runtime.InteropServices.COMException(ex.Message);
             }
-            catch (CommunicationException ex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 object[] pDataOUTCopy;
@@ -532,7 +532,7 @@ namespace KNmKmataBD
                 pDataOUT = pDataOUTCopy;
                 return result;
             }
-            catch (TimeoutException ex)
+            catch (TimeoutException)
             {
                 InicializaServer();
                 object[] pDataOUTCopy;
